@@ -1,7 +1,7 @@
 namespace forEvdevelCc.Plugins.PluginManager;
 
-/// <summary>Installs, updates and removes player plugins, and forwards window calls to the host.</summary>
-public interface IPluginManagerPlugin : IPlugin
+/// <summary>Installs, updates and removes player plugins, and forwards the window calls to the host's window manager.</summary>
+public interface IPluginManagerPlugin : IPlugin, IWindowManager
 {
     List<InstalledPluginInfo> ListInstalledPlugins();
 
@@ -30,17 +30,4 @@ public interface IPluginManagerPlugin : IPlugin
 
     void SetWindowManager(IWindowManager windowManager);
     IWindowManager? GetWindowManager();
-    void SetWindowTitle(string title);
-    void SetWindowSize(int width, int height);
-    void SetWindowPosition(int x, int y);
-    void CenterWindow();
-    void SetWindowFullscreen(bool fullscreen);
-    void SetWindowBordered(bool bordered);
-    void SetWindowOpacity(float opacity);
-    void ShowWindow();
-    void HideWindow();
-    void MinimizeWindow();
-    void MaximizeWindow();
-    void RestoreWindow();
-    void GetWindowGeometry(out int x, out int y, out int width, out int height);
 }
