@@ -145,6 +145,20 @@ public sealed class PluginManagerPluginTests : IDisposable, IProgress<(long byte
         Assert.Equal(["Size.sbp", "Newer.sbp"], updates.Select(u => u.installed.FileName).Order().Reverse());
     }
 
+    [Fact]
+    public void Window_CallsReachTheHostWindowManager()
+    {
+        _plugin.GetWindowGeometry(out var x, out var y, out var width, out var height);
+        Assert.Equal((0, 0, 0, 0), (x, y, width, height));
+
+        _plugin.SetWindowManager(new HostWindowManager());
+        _plugin.SetWindowSize(640, 480);
+        _plugin.SetWindowPosition(10, 20);
+
+        _plugin.GetWindowGeometry(out x, out y, out width, out height);
+        Assert.Equal((10, 20, 640, 480), (x, y, width, height));
+    }
+
     // ── Helpers ──────────────────────────────────────────────────────
 
     private static string Local(string relativePath) => Path.Combine(PluginsDir, relativePath);
