@@ -12,6 +12,7 @@ namespace forEvdevelCc.Plugins.PluginManager.Tests;
 public sealed class PluginManagerPluginTests : IDisposable, IProgress<(long bytesDownloaded, long totalBytes)>
 {
     private static readonly string PluginsDir = Path.Combine(AppPaths.BaseDir, "plugins");
+    private static readonly string OutsideFile = Path.Combine(AppPaths.BaseDir, "Out.sbp");
 
     private readonly string _serverDir = Directory.CreateTempSubdirectory().FullName;
     private readonly HttpListener _listener = new();
@@ -81,7 +82,12 @@ public sealed class PluginManagerPluginTests : IDisposable, IProgress<(long byte
         Serve("A.sbp", "plugin bytes");
         Serve("A.json", "{}");
         Serve("A.lang/pl.txt", "tekst");
-        Manifest(new { name = "A", dll = "A.sbp", extraFiles = "A.json A.lang/pl.txt" }, new { name = "Gone", dll = "Gone.sbp" });
+        Serve("../Out.sbp", "server bytes");
+        File.WriteAllText(OutsideFile, "user file");
+        Manifest(
+            new { name = "A", dll = "A.sbp", extraFiles = "A.json ../Out.sbp A.lang/pl.txt" },
+            new { name = "Gone", dll = "Gone.sbp" },
+            new { name = "Out", dll = "../Out.sbp" });
         var available = await _plugin.FetchAvailablePluginsAsync();
 
         Assert.Null(await _plugin.InstallPluginAsync(available[0], this));
@@ -91,6 +97,8 @@ public sealed class PluginManagerPluginTests : IDisposable, IProgress<(long byte
         Assert.Equal("tekst", File.ReadAllText(Local("A.lang/pl.txt")));
         Assert.Equal((12L, 12L), _reports[^1]);
         Assert.StartsWith("Download failed", await _plugin.InstallPluginAsync(available[1]));
+        Assert.StartsWith("Install failed", await _plugin.InstallPluginAsync(available[2]));
+        Assert.Equal("user file", File.ReadAllText(OutsideFile));
     }
 
     [Fact]
@@ -98,16 +106,20 @@ public sealed class PluginManagerPluginTests : IDisposable, IProgress<(long byte
     {
         File.WriteAllText(Local("A.sbp"), "old");
         Serve("A.sbp", "new bytes");
-        Manifest(new { name = "A", dll = "A.sbp" });
-        var available = Assert.Single(await _plugin.FetchAvailablePluginsAsync());
+        Serve("../Out.sbp", "server bytes");
+        File.WriteAllText(OutsideFile, "user file");
+        Manifest(new { name = "A", dll = "A.sbp" }, new { name = "Out", dll = "../Out.sbp" });
+        var available = await _plugin.FetchAvailablePluginsAsync();
         var installed = Assert.Single(_plugin.ListInstalledPlugins());
 
-        Assert.Null(await _plugin.UpdatePluginAsync(installed, available, this));
+        Assert.Null(await _plugin.UpdatePluginAsync(installed, available[0], this));
         Assert.Equal("new bytes", File.ReadAllText(Local("A.sbp")));
         Assert.False(File.Exists(Local("A.sbp.bak")));
+        Assert.StartsWith("Update failed", await _plugin.UpdatePluginAsync(installed, available[1]));
+        Assert.Equal("user file", File.ReadAllText(OutsideFile));
 
-        File.Delete(Path.Combine(_serverDir, "A.sbp"));
-        Assert.StartsWith("Download failed", await _plugin.UpdatePluginAsync(installed, available));
+        File.Delete(Path.Combine(_serverDir, "repo", "A.sbp"));
+        Assert.StartsWith("Download failed", await _plugin.UpdatePluginAsync(installed, available[0]));
         Assert.Equal("new bytes", File.ReadAllText(Local("A.sbp")));
         Assert.False(File.Exists(Local("A.sbp.bak")));
     }
@@ -167,7 +179,7 @@ public sealed class PluginManagerPluginTests : IDisposable, IProgress<(long byte
 
     private void Serve(string relativePath, string content)
     {
-        var path = Path.Combine(_serverDir, relativePath);
+        var path = Path.Combine(_serverDir, "repo", relativePath);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, content);
     }
@@ -182,7 +194,7 @@ public sealed class PluginManagerPluginTests : IDisposable, IProgress<(long byte
             HttpListenerContext context;
             try { context = await _listener.GetContextAsync(); }
             catch { return; }
-            var path = Path.Combine(_serverDir, context.Request.Url!.AbsolutePath["/repo/".Length..]);
+            var path = Path.Combine(_serverDir, context.Request.Url!.AbsolutePath[1..]);
             if (File.Exists(path))
             {
                 var bytes = File.ReadAllBytes(path);

@@ -164,6 +164,8 @@ public sealed class PluginManagerPlugin : IPluginManagerPlugin
 
             // Download the main DLL
             var destInPlugins = Path.Combine(PluginsDir, plugin.DllFileName);
+            if (!IsInPluginsDir(destInPlugins))
+                return $"Install failed: '{plugin.DllFileName}' is outside the plugins folder.";
             var err = await DownloadFileAsync(plugin.DllUrl, destInPlugins, progress, cancellationToken);
             if (err != null) return err;
 
@@ -172,6 +174,11 @@ public sealed class PluginManagerPlugin : IPluginManagerPlugin
             {
                 var extraUrl = plugin.DllUrl.Replace(plugin.DllFileName, extra);
                 var extraDest = Path.Combine(PluginsDir, extra);
+                if (!IsInPluginsDir(extraDest))
+                {
+                    Console.Error.WriteLine($"[PluginManager] Pominięto dodatkowy plik spoza katalogu wtyczek: '{extra}'");
+                    continue;
+                }
                 var extraDir = Path.GetDirectoryName(extraDest);
                 if (!string.IsNullOrWhiteSpace(extraDir))
                     Directory.CreateDirectory(extraDir);
@@ -199,6 +206,8 @@ public sealed class PluginManagerPlugin : IPluginManagerPlugin
         try
         {
             var dllPath = Path.Combine(PluginsDir, available.DllFileName);
+            if (!IsInPluginsDir(dllPath))
+                return $"Update failed: '{available.DllFileName}' is outside the plugins folder.";
             // Backup existing DLL (only if installed)
             if (File.Exists(dllPath))
             {
@@ -325,6 +334,10 @@ public sealed class PluginManagerPlugin : IPluginManagerPlugin
     }
 
     // ── Helpers ──────────────────────────────────────────────────────
+
+    /// <summary>True when <paramref name="path"/> resolves to a place inside the plugins directory.</summary>
+    private static bool IsInPluginsDir(string path) =>
+        Path.GetFullPath(path).StartsWith(Path.GetFullPath(PluginsDir) + Path.DirectorySeparatorChar, StringComparison.Ordinal);
 
     private static async Task<string?> DownloadFileAsync(
         string url,
