@@ -4,7 +4,7 @@ namespace forEvdevelCc.Plugins.PluginManager.Example;
 public static class Program
 {
     private const string Usage = """
-        Usage: Section3.Example COMMAND
+        Usage: forEvdevelCc.Plugins.PluginManager.Example COMMAND
           list                           installed plugins
           available                      plugins on the server
           install NAME                   install the server plugin NAME
