@@ -126,7 +126,7 @@ public sealed class PluginManagerPlugin : IPluginManagerPlugin
             };
 
             // Merge .json with metadata when the plugin is already installed
-            var localJsonPath = Path.Combine(AppPaths.BaseDir, "plugins", $"{entry.Name}.json");
+            var localJsonPath = Path.Combine(PluginsDir, $"{entry.Name}.json");
             if (File.Exists(localJsonPath))
             {
                 try
