@@ -208,25 +208,21 @@ public sealed class PluginManagerPlugin : IPluginManagerPlugin
             var dllPath = Path.Combine(PluginsDir, available.DllFileName);
             if (!IsInPluginsDir(dllPath))
                 return $"Update failed: '{available.DllFileName}' is outside the plugins folder.";
+            var backupPath = dllPath + ".bak";
             // Backup existing DLL (only if installed)
             if (File.Exists(dllPath))
-            {
-                var backup = dllPath + ".bak";
-                File.Copy(dllPath, backup, overwrite: true);
-            }
+                File.Copy(dllPath, backupPath, overwrite: true);
 
             var err = await DownloadFileAsync(available.DllUrl, dllPath, progress, cancellationToken);
             if (err != null)
             {
                 // Restore backup
-                var backup = dllPath + ".bak";
-                if (File.Exists(backup))
-                    File.Move(backup, dllPath, overwrite: true);
+                if (File.Exists(backupPath))
+                    File.Move(backupPath, dllPath, overwrite: true);
                 return err;
             }
 
             // Remove backup on success
-            var backupPath = dllPath + ".bak";
             if (File.Exists(backupPath))
                 File.Delete(backupPath);
 
