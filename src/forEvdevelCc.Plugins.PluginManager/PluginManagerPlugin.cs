@@ -51,8 +51,7 @@ public sealed class PluginManagerPlugin : IPluginManagerPlugin
             // Try to read the AssemblyVersion from the DLL metadata without loading it
             try
             {
-                var an = AssemblyName.GetAssemblyName(sbpFile);
-                info.Version = an.Version?.ToString();
+                info.Version = AssemblyName.GetAssemblyName(sbpFile).Version?.ToString();
             }
             catch { }
 
